@@ -1,0 +1,76 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace XConsole
+{
+    // Base of the window controls: the owner window, the control's IDs, input blocking,
+    // and setup mode, where a left drag moves the control and a right click opens its menu
+
+    public class ModBase : System.Windows.Forms.UserControl
+    {
+        public Doc doc;
+        public WndUsr parent;
+        public int nID;
+        public int nCtlID;
+        public string strType = "";
+        public bool bBlock = false;
+        public Sys sys = new Sys();
+
+        private string[] strMenu = { "Setup", "-", "Copy", "Delete" };
+        private ContextMenu contextMenu = new ContextMenu();
+        private bool bDrag = false;
+        private Point ptDrag;
+
+        public ModBase()
+        {
+            for (int n = 0; n < strMenu.Length; n++)
+            {
+                contextMenu.MenuItems.Add(strMenu[n], new EventHandler(OnMenuClick));
+            }
+        }
+
+        public void Block(bool bOn)
+        {
+            bBlock = bOn;
+        }
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (doc.bSetup && e.Button == MouseButtons.Left)
+            {
+                bDrag = true;
+                ptDrag = e.Location;
+            }
+            else if (doc.bSetup && e.Button == MouseButtons.Right)
+            {
+                contextMenu.Show(this, e.Location);
+            }
+            base.OnMouseDown(e);
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            if (bDrag)
+            {
+                Location += new Size(e.X - ptDrag.X, e.Y - ptDrag.Y);
+            }
+            base.OnMouseMove(e);
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            if (bDrag)
+            {
+                bDrag = false;
+                doc.ctl[nCtlID].SetParamRect("Rect_Window", new Rectangle(Location, Size));
+            }
+            base.OnMouseUp(e);
+        }
+
+        private void OnMenuClick(object sender, EventArgs e)
+        {
+            parent.MenuCtlClick(strType, nID, ((MenuItem)sender).Index);
+        }
+    }
+}
