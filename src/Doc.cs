@@ -587,10 +587,6 @@ namespace XConsole
 
             ArrayList strKeyFolder = new ArrayList();
 
-            // Clear all window data
-            nWndCount = 0;
-            nCtlCount = 0;
-
             if(!bStartup)
             {
                 OpenFileDialog open = new OpenFileDialog();
@@ -602,6 +598,10 @@ namespace XConsole
                 else return false;
             }
             else strCadFile = Application.StartupPath+"\\XStartup_ASP-MG24.xcad";
+
+            // Clear all window data
+            nWndCount = 0;
+            nCtlCount = 0;
 
             for(int i=0; i<50; i++) wnd[i].Init(i);
 
@@ -1233,7 +1233,7 @@ namespace XConsole
                 int nMax3 = mod[idx].GetParamInt("Int_DataSteps3");
                 for(int i=0; i<nMax1; i++)
                 {
-                    if(data <= ((m1 - d1) * i / nMax1) + d1)
+                    if(data <= ((m1 - d1) * i / (nMax1 - 1)) + d1)
                     {
                         DatSet(nCtlID, TargetGetCtl(nCtlID,
                             nTarget), i);
@@ -1242,7 +1242,7 @@ namespace XConsole
                 }
                 for(int i=0; i<nMax2; i++)
                 {
-                    if(data <= ((m2 - d2) * i / nMax2) + d2)
+                    if(data <= ((m2 - d2) * i / (nMax2 - 1)) + d2)
                     {
                         DatSet(nCtlID, TargetGetCtl(nCtlID,
                             nTarget), i + nMax1);
@@ -1251,7 +1251,7 @@ namespace XConsole
                 }
                 for(int i=0; i<nMax3; i++)
                 {
-                    if(data <= ((m3 - d3) * i / nMax3) + d3)
+                    if(data <= ((m3 - d3) * i / (nMax3 - 1)) + d3)
                     {
                         DatSet(nCtlID, TargetGetCtl(nCtlID,
                             nTarget), i + nMax1 + nMax2);

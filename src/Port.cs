@@ -168,6 +168,7 @@ namespace XConsole
             try
             {
                 bSocketTrying = true;
+                portSocket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 portSocket.BeginConnect(new IPAddress(nIPAdr), nIPPort, new AsyncCallback(SocketConnectCallback), portSocket);
             }
             catch
@@ -181,15 +182,8 @@ namespace XConsole
             bSocketTrying = false;
             try
             {
-                if (ar.CompletedSynchronously)
-                {
-                    Socket client_socket = (Socket)ar.AsyncState;
-                    client_socket.EndConnect(ar);
-                }
-                else
-                {
-                    parent.WndStatus(nDev, "TCP Connect Incomplete Error");
-                };
+                Socket client_socket = (Socket)ar.AsyncState;
+                client_socket.EndConnect(ar);
             }
             catch
             {
@@ -577,6 +571,7 @@ namespace XConsole
         private void UploadEnd(bool bFlag)
         {
             parent.Block(nDev, false);
+            bBlock = false;
             bUpload = false;
             if (bFlag)
             {
@@ -647,6 +642,7 @@ namespace XConsole
         private void DownloadEnd(bool bFlag)
         {
             parent.Block(nDev, false);
+            bBlock = false;
             bDownload = false;
             if (bFlag)
             {
@@ -880,7 +876,7 @@ namespace XConsole
                     nTimerCtr++;
                 };
 
-                if (!bCommActive && nTimerCtr >= nSecTick * 60)
+                if (!bCommActive && nTimerCtr >= nSecTick * 10)
                 {
                     bCommError = true;
                     WndStatus("Link Error");

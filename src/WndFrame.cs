@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace XConsole
@@ -22,6 +23,7 @@ namespace XConsole
         private int nSendDev;
         private MainMenu mainMenu;
         private MenuItem menuItemSetup;
+        private Thread threadUI = Thread.CurrentThread;
 
         public WndFrame()
         {
@@ -237,7 +239,7 @@ namespace XConsole
         public void WndStatus(int nDev, string str)
         {
             // the socket callbacks of Port call this from their own thread
-            if (InvokeRequired)
+            if (Thread.CurrentThread != threadUI)
             {
                 BeginInvoke(new Action<int, string>(WndStatus), nDev, str);
                 return;
