@@ -18,12 +18,15 @@ namespace XConsole.Tests
     public static class Ui
     {
         public static List<string> strMessages = new List<string>();
+        public static List<string> strSeen = new List<string>();
         public static string strBin = Path.GetDirectoryName(typeof(Ui).Assembly.Location);
         public static string strTemp = Path.Combine(Path.GetTempPath(), "xconsole-tests");
 
         private static BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private static List<Func<Form, bool>> answers = new List<Func<Form, bool>>();
         private static System.Windows.Forms.Timer timerAnswer;
+        private static System.Windows.Forms.Timer timerWatch;
+        private static Func<string> watch;
         private static Process device;
 
         static Ui()
@@ -33,10 +36,6 @@ namespace XConsole.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Directory.CreateDirectory(strTemp);
-            foreach (string strFile in Directory.GetFiles(strBin, "XStartup*"))
-            {
-                File.Copy(strFile, Path.Combine(strTemp, Path.GetFileName(strFile)), true);
-            }
         }
 
         // Runs a test body on the UI thread and hands its failure back
@@ -61,14 +60,18 @@ namespace XConsole.Tests
             {
                 WndFrame frame = Start(bDevice, strConfig);
                 try { act(frame); }
-                finally { Stop(frame); }
+                finally
+                {
+                    Stop(frame);
+                    DeviceKill();
+                }
             });
         }
 
         // The program as Main starts it, on fresh startup files; bDevice connects it to the stand-in
         public static WndFrame Start(bool bDevice, string strConfig = "")
         {
-            foreach (string strFile in Directory.GetFiles(strTemp, "XStartup*"))
+            foreach (string strFile in Directory.GetFiles(Path.Combine(Root(), "src"), "XStartup*"))
             {
                 File.Copy(strFile, Path.Combine(strBin, Path.GetFileName(strFile)), true);
             }
@@ -113,6 +116,25 @@ namespace XConsole.Tests
         {
             Stopwatch watch = Stopwatch.StartNew();
             Pump(() => watch.ElapsedMilliseconds >= nTime, nTime + 1000);
+        }
+
+        // Notes each new value of what, at every turn of the message loop: a retrieval can run
+        // to its end inside one Application.DoEvents, so Pump alone does not see its steps
+        public static void Watch(Func<string> what)
+        {
+            strSeen.Clear();
+            watch = what;
+            if (timerWatch == null)
+            {
+                timerWatch = new System.Windows.Forms.Timer();
+                timerWatch.Interval = 1;
+                timerWatch.Tick += (s, e) =>
+                {
+                    string str = watch();
+                    if (strSeen.Count == 0 || strSeen[strSeen.Count - 1] != str) strSeen.Add(str);
+                };
+                timerWatch.Start();
+            }
         }
 
         //-------------------------------------------------------------
@@ -277,9 +299,10 @@ namespace XConsole.Tests
             DeviceKill();
             int nPort = FreePort();
             ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Root(), "stubs", "bin", "Device.exe") + " " +
-                nPort + " " + Path.Combine(strTemp, "XStartup_ASP-MG24.xdat"));
+                nPort + " " + Path.Combine(Root(), "src", "XStartup_ASP-MG24.xdat"));
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
             device = Process.Start(info);
             device.StandardOutput.ReadLine();
             return nPort;
