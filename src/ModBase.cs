@@ -35,6 +35,14 @@ namespace XConsole
             bBlock = bOn;
         }
 
+        protected override void OnParentChanged(EventArgs e)
+        {
+            // Mono still paints a control taken out of its window, and the controls paint
+            // with their window's colour: a control out of its window is hidden
+            Visible = Parent != null;
+            base.OnParentChanged(e);
+        }
+
         protected override void OnMouseDown(MouseEventArgs e)
         {
             if (doc.bSetup && e.Button == MouseButtons.Left)

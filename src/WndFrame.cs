@@ -56,6 +56,7 @@ namespace XConsole
             menuSetup.MenuItems.Add("&New Window", new EventHandler(menuWndNew_Click));
 
             this.ClientSize = new System.Drawing.Size(1000, 700);
+            this.WindowState = FormWindowState.Maximized;
             this.IsMdiContainer = true;
             this.Menu = mainMenu;
             this.Name = "WndFrame";

@@ -19,6 +19,7 @@ namespace XConsole.Tests
     {
         public static List<string> strMessages = new List<string>();
         public static List<string> strSeen = new List<string>();
+        public static List<Exception> errors = new List<Exception>();
         public static string strBin = Path.GetDirectoryName(typeof(Ui).Assembly.Location);
         public static string strTemp = Path.Combine(Path.GetTempPath(), "xconsole-tests");
 
@@ -65,6 +66,7 @@ namespace XConsole.Tests
                     Stop(frame);
                     DeviceKill();
                 }
+                Assert.Empty(errors);
             });
         }
 
@@ -80,8 +82,10 @@ namespace XConsole.Tests
             File.WriteAllText(strCfg, File.ReadAllText(strCfg).Replace("10001", nPort.ToString()).Replace("</System>", strConfig + "</System>"));
             strMessages.Clear();
             answers.Clear();
+            errors.Clear();
             if (timerAnswer == null)
             {
+                Application.ThreadException += (s, e) => errors.Add(e.Exception);
                 timerAnswer = new System.Windows.Forms.Timer();
                 timerAnswer.Interval = 50;
                 timerAnswer.Tick += OnAnswer;
