@@ -55,8 +55,7 @@ namespace XConsole
             menuItemSetup = menuSetup.MenuItems.Add("Setup &Mode", new EventHandler(menuSetup_Click));
             menuSetup.MenuItems.Add("&New Window", new EventHandler(menuWndNew_Click));
 
-            this.ClientSize = new System.Drawing.Size(1000, 700);
-            this.WindowState = FormWindowState.Maximized;
+            this.Size = Screen.PrimaryScreen.WorkingArea.Size;
             this.IsMdiContainer = true;
             this.Menu = mainMenu;
             this.Name = "WndFrame";

@@ -202,6 +202,11 @@ namespace XConsole.Tests
             return null;
         }
 
+        public static void SetField(object obj, string strName, object value)
+        {
+            obj.GetType().GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(obj, value);
+        }
+
         public static void Call(object obj, string strName, params object[] args)
         {
             for (Type type = obj.GetType(); type != null; type = type.BaseType)
