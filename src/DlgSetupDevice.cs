@@ -7,7 +7,7 @@ namespace XConsole
     // Device setup dialog: network addresses, panel mode and number, device name;
     // OK writes them into doc, WndUsr sends them and reads the device number and network ID
 
-    public class DlgSetupDevice : System.Windows.Forms.Form
+    public class DlgSetupDevice : DlgBase
     {
         Sys sys = new Sys();
         Doc doc;
@@ -20,8 +20,6 @@ namespace XConsole
         private ComboBox comboBoxPanelMode = new ComboBox();
         private ComboBox comboBoxPanelNum = new ComboBox();
         private TextBox textBoxName = new TextBox();
-        private Button buttonOK = new Button();
-        private Button buttonCancel = new Button();
 
         public DlgSetupDevice(Doc _doc, int _nDev)
         {
@@ -55,35 +53,14 @@ namespace XConsole
             SuspendLayout();
             for (n = 0; n < ctlField.Length; n++)
             {
-                Label label = new Label();
-                label.Text = strLabel[n];
-                label.SetBounds(8, 13 + n * 26, 90, 18);
-                Controls.Add(label);
-                ctlField[n].SetBounds(104, 10 + n * 26, 140, 21);
-                Controls.Add(ctlField[n]);
+                AddField(strLabel[n], ctlField[n], 8, 10 + n * 26, 140);
             }
             comboBoxDevNum.DropDownStyle = ComboBoxStyle.DropDownList;
             comboBoxPanelMode.DropDownStyle = ComboBoxStyle.DropDownList;
             comboBoxPanelNum.DropDownStyle = ComboBoxStyle.DropDownList;
             textBoxName.MaxLength = 16;
-            buttonOK.Text = "OK";
-            buttonOK.DialogResult = DialogResult.OK;
-            buttonOK.SetBounds(88, 224, 75, 23);
             buttonOK.Click += new EventHandler(OnOKClick);
-            buttonCancel.Text = "Cancel";
-            buttonCancel.DialogResult = DialogResult.Cancel;
-            buttonCancel.SetBounds(169, 224, 75, 23);
-            Controls.Add(buttonOK);
-            Controls.Add(buttonCancel);
-            AcceptButton = buttonOK;
-            CancelButton = buttonCancel;
-            ClientSize = new Size(256, 258);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            Text = "Device Setup";
+            AddButtons("Device Setup", 256, 258);
             ResumeLayout(false);
         }
 

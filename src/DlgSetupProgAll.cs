@@ -7,7 +7,7 @@ namespace XConsole
     // All-programs dialog: upload the 14 device programs to a folder and/or
     // download one .xdat file per program line into the device
 
-    public class DlgSetupProgAll : System.Windows.Forms.Form
+    public class DlgSetupProgAll : DlgBase
     {
         public bool bUpload;
         public string strUploadFolder = "";
@@ -19,8 +19,6 @@ namespace XConsole
         private CheckBox checkBoxDownload = new CheckBox();
         private TextBox textBoxFiles = new TextBox();
         private Button buttonAdd = new Button();
-        private Button buttonOK = new Button();
-        private Button buttonCancel = new Button();
 
         public DlgSetupProgAll()
         {
@@ -49,23 +47,9 @@ namespace XConsole
             buttonAdd.Text = "Add";
             buttonAdd.SetBounds(356, 89, 75, 23);
             buttonAdd.Click += new EventHandler(OnAddClick);
-            buttonOK.Text = "OK";
-            buttonOK.DialogResult = DialogResult.OK;
-            buttonOK.SetBounds(275, 302, 75, 23);
             buttonOK.Click += new EventHandler(OnOKClick);
-            buttonCancel.Text = "Cancel";
-            buttonCancel.DialogResult = DialogResult.Cancel;
-            buttonCancel.SetBounds(356, 302, 75, 23);
-            Controls.AddRange(new Control[] { checkBoxUpload, textBoxFolder, buttonBrowse, checkBoxDownload, textBoxFiles, buttonAdd, buttonOK, buttonCancel });
-            AcceptButton = buttonOK;
-            CancelButton = buttonCancel;
-            ClientSize = new Size(440, 334);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            Text = "Program Upload / Download";
+            Controls.AddRange(new Control[] { checkBoxUpload, textBoxFolder, buttonBrowse, checkBoxDownload, textBoxFiles, buttonAdd });
+            AddButtons("Program Upload / Download", 440, 334);
             ResumeLayout(false);
         }
 

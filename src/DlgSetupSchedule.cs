@@ -7,7 +7,7 @@ namespace XConsole
     // Scheduler dialog: device clock, daylight saving and the device's schedule as Port
     // read them into doc; OK stores them and, with the clock card present, sends them back
 
-    public class DlgSetupSchedule : System.Windows.Forms.Form
+    public class DlgSetupSchedule : DlgBase
     {
         Sys sys = new Sys();
         Doc doc;
@@ -24,8 +24,6 @@ namespace XConsole
         CheckBox checkBoxRun = new CheckBox();
         TextBox textBoxDaysRemain = new TextBox();
         Button buttonPCClock = new Button();
-        Button buttonOK = new Button();
-        Button buttonCancel = new Button();
 
         public DlgSetupSchedule(Doc _doc, WndUsr _wndUsr, WndFrame _wndFrame, int _nDev)
         {
@@ -34,7 +32,6 @@ namespace XConsole
             wndFrame = _wndFrame;
             nDev = _nDev;
             InitializeComponent();
-            Text = doc.bClockEnable ? "Scheduler" : "Scheduler - Demo Mode";
         }
 
         private void InitializeComponent()
@@ -77,47 +74,23 @@ namespace XConsole
                 numStartDate[n] = AddNum("Start Date " + (n + 1), 2, n + 7, 0, 255, doc.nDevSchedStartDate[nDev, n]);
             }
             numSetDays = AddNum("Set Days", 2, 10, 0, 255, doc.nDevSchedSetDays[nDev]);
-            AddLabel("Days Remain", 2, 11);
+            AddField("Days Remain", textBoxDaysRemain, 352, 296, 60);
             textBoxDaysRemain.ReadOnly = true;
             textBoxDaysRemain.Text = sys.NumToStr(doc.nDevSchedDaysRemain[nDev]);
-            textBoxDaysRemain.SetBounds(444, 296, 60, 21);
 
-            buttonOK.Text = "OK";
-            buttonOK.DialogResult = DialogResult.OK;
-            buttonOK.SetBounds(348, 332, 75, 23);
             buttonOK.Click += new EventHandler(OnOKClick);
-            buttonCancel.Text = "Cancel";
-            buttonCancel.DialogResult = DialogResult.Cancel;
-            buttonCancel.SetBounds(429, 332, 75, 23);
-            Controls.AddRange(new Control[] { buttonPCClock, checkBoxDaylight, checkBoxRun, textBoxDaysRemain, buttonOK, buttonCancel });
-            AcceptButton = buttonOK;
-            CancelButton = buttonCancel;
-            ClientSize = new Size(516, 366);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
+            Controls.AddRange(new Control[] { buttonPCClock, checkBoxDaylight, checkBoxRun });
+            AddButtons(doc.bClockEnable ? "Scheduler" : "Scheduler - Demo Mode", 532, 366);
             ResumeLayout(false);
-        }
-
-        private void AddLabel(string str, int nCol, int nRow)
-        {
-            Label label = new Label();
-            label.Text = str;
-            label.SetBounds(8 + nCol * 172, 13 + nRow * 26, 90, 18);
-            Controls.Add(label);
         }
 
         private NumericUpDown AddNum(string str, int nCol, int nRow, int nMin, int nMax, int nValue)
         {
             NumericUpDown num = new NumericUpDown();
-            AddLabel(str, nCol, nRow);
             num.Minimum = nMin;
             num.Maximum = nMax;
             num.Value = Math.Min(Math.Max(nValue, nMin), nMax);
-            num.SetBounds(100 + nCol * 172, 10 + nRow * 26, 60, 21);
-            Controls.Add(num);
+            AddField(str, num, 8 + nCol * 172, 10 + nRow * 26, 60);
             return num;
         }
 

@@ -7,7 +7,7 @@ namespace XConsole
     // Window setup dialog (setup mode): ID, name, position, colours and security level
     // of a user window; OK stores them and applies them to the open window
 
-    public class DlgSetupUsrWnd : System.Windows.Forms.Form
+    public class DlgSetupUsrWnd : DlgBase
     {
         Doc doc;
         WndUsr wndUsr;
@@ -17,8 +17,6 @@ namespace XConsole
         private Button buttonColorTop = new Button();
         private Button buttonColorBottom = new Button();
         private NumericUpDown numericSecurity = new NumericUpDown();
-        private Button buttonOK = new Button();
-        private Button buttonCancel = new Button();
 
         public DlgSetupUsrWnd(Doc _doc, WndUsr _wndUsr)
         {
@@ -43,47 +41,15 @@ namespace XConsole
             SuspendLayout();
             for (n = 0; n < ctlField.Length; n++)
             {
-                Label label = new Label();
-                label.Text = strLabel[n];
-                label.SetBounds(8, 13 + n * 26, 80, 18);
-                Controls.Add(label);
-                ctlField[n].SetBounds(94, 10 + n * 26, n == 3 || n == 4 ? 60 : 150, 21);
-                Controls.Add(ctlField[n]);
+                AddField(strLabel[n], ctlField[n], 8, 10 + n * 26, n == 3 || n == 4 ? 60 : 150);
             }
             buttonColorTop.Click += new EventHandler(OnColorClick);
             buttonColorBottom.Click += new EventHandler(OnColorClick);
             numericSecurity.Minimum = 0;
             numericSecurity.Maximum = 9;
-            buttonOK.Text = "OK";
-            buttonOK.DialogResult = DialogResult.OK;
-            buttonOK.SetBounds(88, 172, 75, 23);
             buttonOK.Click += new EventHandler(OnOKClick);
-            buttonCancel.Text = "Cancel";
-            buttonCancel.DialogResult = DialogResult.Cancel;
-            buttonCancel.SetBounds(169, 172, 75, 23);
-            Controls.Add(buttonOK);
-            Controls.Add(buttonCancel);
-            AcceptButton = buttonOK;
-            CancelButton = buttonCancel;
-            ClientSize = new Size(256, 206);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            Text = "Window Setup";
+            AddButtons("Window Setup", 264, 206);
             ResumeLayout(false);
-        }
-
-        private void OnColorClick(object sender, EventArgs e)
-        {
-            Button button = (Button)sender;
-            ColorDialog dlg = new ColorDialog();
-            dlg.Color = button.BackColor;
-            if (dlg.ShowDialog() == DialogResult.OK)
-            {
-                button.BackColor = dlg.Color;
-            }
         }
 
         private void OnOKClick(object sender, EventArgs e)

@@ -17,6 +17,7 @@ namespace XConsole
         public bool bBlock = false;
         public Sys sys = new Sys();
 
+        protected string strName = "";
         private string[] strMenu = { "Setup", "-", "Copy", "Delete" };
         private ContextMenu contextMenu = new ContextMenu();
         private bool bDrag = false;
@@ -27,6 +28,26 @@ namespace XConsole
             for (int n = 0; n < strMenu.Length; n++)
             {
                 contextMenu.MenuItems.Add(strMenu[n], new EventHandler(OnMenuClick));
+            }
+        }
+
+        // The controls that paint all of themselves
+        protected ModBase(Doc _doc, WndUsr _parent, int _nID, string _strType) : this()
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
+            doc = _doc;
+            parent = _parent;
+            nID = _nID;
+            strType = _strType;
+        }
+
+        // The text a button or label shows
+        public void SetName(string str)
+        {
+            if (strName != str)
+            {
+                strName = str;
+                Invalidate();
             }
         }
 

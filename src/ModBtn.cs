@@ -17,15 +17,9 @@ namespace XConsole
         public bool bExpand = false;    // opens a child window
         public bool bSelect = false;    // group selected in setup mode
         public bool bMove = false;      // group move in progress
-        private string strName = "";
 
-        public ModBtn(Doc _doc, WndUsr _parent, int _nID)
+        public ModBtn(Doc _doc, WndUsr _parent, int _nID) : base(_doc, _parent, _nID, "Button")
         {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
-            doc = _doc;
-            parent = _parent;
-            nID = _nID;
-            strType = "Button";
         }
 
         public void SetOn(bool bTrue)
@@ -33,15 +27,6 @@ namespace XConsole
             if (bOn != bTrue)
             {
                 bOn = bTrue;
-                Invalidate();
-            }
-        }
-
-        public void SetName(string str)
-        {
-            if (strName != str)
-            {
-                strName = str;
                 Invalidate();
             }
         }

@@ -16,29 +16,14 @@ namespace XConsole
         public string strDat = "";
         public bool bModified = false;
         public TextBox textBox = new TextBox();
-        private string strName = "";
         private DatInfo datInfo = new DatInfo();
 
-        public ModLabel(Doc _doc, WndUsr _parent, int _nID)
+        public ModLabel(Doc _doc, WndUsr _parent, int _nID) : base(_doc, _parent, _nID, "Label")
         {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
-            doc = _doc;
-            parent = _parent;
-            nID = _nID;
-            strType = "Label";
             textBox.Visible = false;
             textBox.KeyDown += new KeyEventHandler(OnTextKeyDown);
             textBox.Leave += new EventHandler(OnTextLeave);
             Controls.Add(textBox);
-        }
-
-        public void SetName(string str)
-        {
-            if (strName != str)
-            {
-                strName = str;
-                Invalidate();
-            }
         }
 
         protected override void OnPaint(PaintEventArgs e)

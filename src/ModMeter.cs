@@ -12,13 +12,8 @@ namespace XConsole
         public int nLedCount = 16;
         private int nDat = 0;
 
-        public ModMeter(Doc _doc, WndUsr _parent, int _nID)
+        public ModMeter(Doc _doc, WndUsr _parent, int _nID) : base(_doc, _parent, _nID, "Meter")
         {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
-            doc = _doc;
-            parent = _parent;
-            nID = _nID;
-            strType = "Meter";
         }
 
         public void SetDat(int n)
