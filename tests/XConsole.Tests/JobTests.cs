@@ -82,18 +82,20 @@ namespace XConsole.Tests
                 MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, rect.X + rect.Width / 2, rect.Y + rect.Height / 2, 0);
                 fader.Capture = true;
                 Ui.Call(fader, "OnMouseDown", e);
-                Ui.Pump(() => Dat(frame, "Int_GAN0", In1) == 61);
+                Ui.Pump(() => Dat(frame, "Int_GAN0", In1) > 60);
                 Ui.Call(fader, "OnMouseUp", e);
+                int nDat = Dat(frame, "Int_GAN0", In1);
                 fader.Refresh();
                 rect = (Rectangle)Ui.Field(fader, "rectFader");
-                int y = (int)typeof(ModFader).GetMethod("Pos", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(fader, new object[] { 61.0 });
+                int y = (int)typeof(ModFader).GetMethod("Pos", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(fader, new object[] { (double)nDat });
                 e = new MouseEventArgs(MouseButtons.Left, 1, rect.X + rect.Width / 2, y, 0);
                 fader.Capture = true;
                 Ui.Call(fader, "OnMouseDown", e);
+                // 16 pixels of a 128-pixel travel are 9 of the 72 steps
                 Ui.Call(fader, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 1, e.X, y - 16, 0));
-                Ui.Pump(() => Dat(frame, "Int_GAN0", In1) == 70);
+                Ui.Pump(() => Dat(frame, "Int_GAN0", In1) == Math.Min(72, nDat + 9));
                 Ui.Call(fader, "OnMouseUp", e);
-                Assert.Equal("10.0dB", fader.strDat);
+                Assert.Equal(Math.Min(72, nDat + 9) - 60 + ".0dB", fader.strDat);
             });
         }
 

@@ -249,10 +249,12 @@ namespace XConsole.Tests
                     Ui.AnswerMessage(DialogResult.Yes);
                     Ui.AnswerFile(strFile);
                     wnd = Ui.Wnd(frame, "%WndDev");
+                    Ui.Watch(() => frame.doc.strStatus[0]);
                     wnd.BtnSignal(Btn(wnd, "%P_UPGRADE"));
-                    Ui.Pump(() => frame.doc.strStatus[0] == "Upgrade in progress");
+                    Assert.True(frame.port[0].bUpgrade);
                     Ui.Pump(() => !frame.port[0].bUpgrade, 60000);
                     Assert.Equal(strResult[n], frame.doc.strStatus[0]);
+                    Assert.Equal(n == 0, Ui.strSeen.Exists(str => str.StartsWith("Programming ")));
                 }
             });
         }
