@@ -84,7 +84,7 @@ namespace XConsole.Tests
         }
 
         [Fact]
-        public void BlockedWhileRetrieving()
+        public void BlockedWhileRetrievingAndSending()
         {
             Ui.Run(true, frame =>
             {
@@ -94,6 +94,14 @@ namespace XConsole.Tests
                 DevOpen(frame);
                 Assert.Contains(Ui.strSeen, str => str.StartsWith("Data Retrieve in Progess: ") && str.EndsWith("% blocked fader blocked"));
                 Assert.Equal("Data Retrieve OK", Ui.strSeen[Ui.strSeen.Count - 1]);
+
+                // the startup data sent to the device
+                Ui.Watch(() => frame.doc.strStatus[0] + (wnd.bBlock ? " blocked" : ""));
+                Ui.AnswerMessage(DialogResult.OK);
+                wnd.BtnSignal(Btn(wnd, "%P_RESET"));
+                Ui.Pump(() => frame.doc.strStatus[0] == "File Open OK", 30000);
+                Assert.Contains(Ui.strSeen, str => str.StartsWith("File Open in Progess: ") && str.EndsWith("% blocked"));
+                Assert.False(wnd.bBlock);
             });
         }
 
