@@ -479,7 +479,7 @@ namespace XConsole
                 if(reader != null) reader.Close();
             }
             // clean up filename
-            int n = strFile.LastIndexOf('\\');
+            int n = strFile.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar });
             if(n < 0) n = 0;
             strFileName[nDev] = sys.SubString(strFile, n+1, -1);
             bProg[nDev] = false;
@@ -561,7 +561,7 @@ namespace XConsole
             xdoc.Save(writer);
             writer.Close();
             // clean up filename
-            int n = strFile.LastIndexOf('\\');
+            int n = strFile.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar });
             if(n < 0) n = 0;
             strFileName[nDev] = sys.SubString(strFile, n+1, -1);
             bProg[nDev] = false;

@@ -606,7 +606,7 @@ namespace XConsole
             parent.SendAll(nDev, false);
 
             String Title = strDownloadFileList[nProg];
-            int n0 = Title.LastIndexOf('\\') + 1;
+            int n0 = Title.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar }) + 1;
             int n1 = Title.LastIndexOf('.');
             if (n0 < n1 && n0 > 0 && n1 > 0)
             {

@@ -112,7 +112,7 @@ namespace XConsole
             {
                 WndShowAll();
             }
-            else
+            else if (doc.nWndCount > 0)
             {
                 WndShowIdx(0, doc.SetTarget(-1, -1, -1, -1));
                 wndUsr[0].ChangeDeviceMax();
@@ -388,7 +388,7 @@ namespace XConsole
         {
             if (doc.XmlConfigOpen(false))
             {
-                if (!doc.bSetup) wndUsr[0].ChangeDeviceMax();
+                if (!doc.bSetup && doc.nWndCount > 0) wndUsr[0].ChangeDeviceMax();
                 WndDatUpdateAll();
             }
         }

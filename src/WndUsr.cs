@@ -10,6 +10,7 @@ namespace XConsole
 	{
 		Sys				sys = new Sys();
 		DatInfo			datInfo = new DatInfo();
+		CtlInfo			ctlInfo = new CtlInfo();
 		public ModBtn[] modBtn = new ModBtn[150];
 		public ModFader[] modFader = new ModFader[150];
 		public ModShuttle[] modShuttle = new ModShuttle[150];
@@ -264,14 +265,21 @@ namespace XConsole
 			ArrayList str = (ArrayList)data.GetData("ASP-MG24");
 			try
 			{
-				if (ModCtlNew((string)str[0]))
+				// a window's copy lists type, settings, type, settings...: each type starts a control
+				int nFirst = 0;
+				for (int nNext = 1; nNext <= str.Count; nNext++)
 				{
-					for (int n = 0; n < str.Count - 1; n++)
+					if (nNext < str.Count && !ctlInfo.StrTypeValid((string)str[nNext])) continue;
+					if (ModCtlNew((string)str[nFirst]))
 					{
-						doc.ctl[doc.nCtlCount - 1].strParam[n] = (string)str[n + 1];
+						for (int n = 0; n < nNext - nFirst - 1; n++)
+						{
+							doc.ctl[doc.nCtlCount - 1].strParam[n] = (string)str[nFirst + n + 1];
+						}
+						if (nFirst == 0 && nNext == str.Count) doc.ctl[doc.nCtlCount - 1].SetLocation(new Point(0, 0));
+						ModCtlLoad();
 					}
-					doc.ctl[doc.nCtlCount - 1].SetLocation(new Point(0, 0));
-					ModCtlLoad();
+					nFirst = nNext;
 				}
 			}
 			catch (Exception)

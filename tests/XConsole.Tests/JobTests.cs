@@ -285,11 +285,14 @@ namespace XConsole.Tests
                 Ui.AnswerFile(strFile);
                 wnd.BtnSignal(Ui.Ctl(wnd, "Button", "Str_Process", "%P_FILESAVE"));
                 Assert.True(File.Exists(strFile));
+                wnd.Refresh();
+                Assert.Contains("File: saved.xdat", wnd.Text);
                 Set(frame, "Int_GAN0", In1, 10);
                 Ui.AnswerFile(strFile);
                 wnd.BtnSignal(Ui.Ctl(wnd, "Button", "Str_Process", "%P_FILEOPEN"));
                 Assert.Equal(50, Dat(frame, "Int_GAN0", In1));
                 Assert.Equal("-10.0dB", wnd.modFader[Ui.Ctl(wnd, "Fader", "Str_Module", "GAN0", 0, 0)].strDat);
+                Assert.Equal("saved.xdat", frame.doc.strFileName[0]);
             });
         }
 

@@ -187,7 +187,9 @@ namespace XConsole.Tests
                 wnd.FaderSignal(Ui.Ctl(wnd, "Fader", "Str_Module", "GAN0", 0, 0), 72);
                 Ui.Wait(300);
                 frame.ProgRecall(0, 1);
-                Ui.Pump(() => Gain(frame) == 30);
+                Ui.Pump(() => Gain(frame) == 30 && frame.doc.bProg[0]);
+                wnd.Refresh();
+                Assert.StartsWith("Device 1 - Device  -  Program 2  XProgram02", wnd.Text);
             });
         }
 

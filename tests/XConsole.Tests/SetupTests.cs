@@ -123,6 +123,13 @@ namespace XConsole.Tests
                 Assert.Equal(nCount + 1, frame.doc.nWndCount);
                 WndUsr wndNew = frame.wndUsr[nCount];
                 Ui.Pump(() => wndNew.Visible);
+                wndNew.menuItem[8].PerformClick();
+                Assert.Equal(new[] { 0, 1, 1, 0, 1 }, new[] { wndNew.nBtnCount, wndNew.nFaderCount, wndNew.nShuttleCount, wndNew.nMeterCount, wndNew.nLabelCount });
+                for (int n = 0; n < 3; n++)
+                {
+                    Assert.Equal(frame.doc.ctl[(int)frame.doc.wnd[wnd.nWndID].nChildCtlID[n]].strParam, frame.doc.ctl[(int)frame.doc.wnd[wndNew.nWndID].nChildCtlID[n]].strParam);
+                }
+                Assert.Equal(new Point(4, 94), wndNew.modLabel[0].Location);
                 Ui.AnswerMessage(DialogResult.Yes);
                 wndNew.menuItem[10].PerformClick();
                 Assert.Equal(nCount, frame.doc.nWndCount);
@@ -144,9 +151,22 @@ namespace XConsole.Tests
                 Ui.Stop(frame);
                 Assert.Contains("<Rect_Window>20,10,60,100</Rect_Window>", File.ReadAllText(Path.Combine(Ui.strBin, "XStartup_ASP-MG24.xcad")));
 
+                // a file that is no design leaves none, which is saved at exit and started with
                 frame = Ui.Start(false);
+                string strWrong = Path.Combine(Ui.strTemp, "wrong.xcad");
+                File.Copy(Path.Combine(Ui.strBin, "XStartup.xcfg"), strWrong, true);
+                Ui.AnswerFile(strWrong);
+                Menu(frame, "menuCADOpen_Click");
+                Assert.Contains("CAD Design File Error!", Ui.strMessages);
+                Ui.Stop(frame);
+                frame = new WndFrame();
                 try
                 {
+                    frame.Show();
+                    Ui.Wait(300);
+                    Assert.Empty(Ui.errors);
+                    Assert.Equal(0, frame.doc.nWndCount);
+                    Assert.Empty(frame.MdiChildren);
                     Ui.AnswerFile(strFile);
                     Menu(frame, "menuCADOpen_Click");
                     WndUsr wnd = Ui.Child(frame, Ui.DevOpen(frame), "%WndDelay", 1);
