@@ -277,10 +277,10 @@ namespace XConsole
 							doc.ctl[doc.nCtlCount - 1].strParam[n] = (string)str[nFirst + n + 1];
 						}
 						if (nFirst == 0 && nNext == str.Count) doc.ctl[doc.nCtlCount - 1].SetLocation(new Point(0, 0));
-						ModCtlLoad();
 					}
 					nFirst = nNext;
 				}
+				ModCtlLoad();
 			}
 			catch (Exception)
 			{
