@@ -135,7 +135,14 @@ namespace XConsole
                     portSerial.StopBits = StopBits.Two;
                     portSerial.Handshake = Handshake.None;
                     portSerial.ReadBufferSize = 4096;
-                    portSerial.Open();
+                    try
+                    {
+                        portSerial.Open();
+                    }
+                    catch
+                    {
+                        continue;
+                    };
                     bConnect = true;
                     timer0.Start();
                     break;
@@ -194,6 +201,7 @@ namespace XConsole
         public void ClosePort()
         {
             portSerial.Close();
+            portSocket.Close();
         }
 
         private void PortRx()
@@ -457,7 +465,7 @@ namespace XConsole
                 return;
             };
 
-            for (i = 0; i++ < TxCount(); )
+            for (i = 0; i < TxCount(); i++)
             {
                 if (TxPeek(i) == 1)
                 {
@@ -677,7 +685,7 @@ namespace XConsole
                 {
                     nFile[i] = 0x46;
                 };
-                while (fileIn.Read(nBuf, 0, 1) > 0)
+                while (n < nFileSize && fileIn.Read(nBuf, 0, 1) > 0)
                 {
                     nFile[n++] = nBuf[0];
                 };
@@ -936,7 +944,8 @@ namespace XConsole
                     nAdr = 0;
                     nOffsetHex = 0;
                     nDat = 0;
-                    nDev = 0;
+                    // the device that the packet names; the port's own nDev stays as it is
+                    int nDev = 0;
                     int nDataFolded = 0;
                     for (i = 0; i < RxCount(); i++)
                     {

@@ -56,13 +56,21 @@ namespace XConsole.Tests
         [Fact]
         public void LinkErrorWhenDeviceFallsSilentAndOkWhenItReturns()
         {
-            Ui.Run(true, frame =>
+            Ui.Run(false, frame =>
             {
+                // two devices, switched on after the program: the ports connect on a later try
+                Ui.DeviceStart(frame.port[0].nIPPort);
+                Ui.Pump(() => frame.port[0].bConnect && frame.port[1].bConnect, 30000);
                 DevOpen(frame);
                 Ui.DeviceSignal("STOP");
                 try
                 {
-                    Ui.Pump(() => frame.doc.strStatus[0] == "Link Error", 40000);
+                    // half a packet left in the second device's port
+                    Ui.Wait(300);
+                    int nPtr = (int)Ui.Field(frame.port[1], "nRxWrPtr");
+                    ((byte[])Ui.Field(frame.port[1], "nRx"))[nPtr] = 1;
+                    Ui.SetField(frame.port[1], "nRxWrPtr", nPtr + 1);
+                    Ui.Pump(() => frame.doc.strStatus[0] == "Link Error" && frame.doc.strStatus[1] == "Link Error", 40000);
                     Assert.Equal(0, frame.doc.DatGet("Int_MTR0", In1));
                 }
                 finally
@@ -70,7 +78,7 @@ namespace XConsole.Tests
                     Ui.DeviceSignal("CONT");
                 }
                 Ui.Pump(() => frame.doc.strStatus[0] == "Link OK");
-            });
+            }, "<Int_DevMax>2</Int_DevMax>");
         }
 
         [Fact]
@@ -250,7 +258,7 @@ namespace XConsole.Tests
                 for (int n = 0; n < 2; n++)
                 {
                     string strID = n == 0 ? "24" : "25";
-                    byte[] nImage = new byte[0x80000];
+                    byte[] nImage = new byte[0x80000 + n];
                     nImage[0x7FFFE] = (byte)strID[0];
                     nImage[0x7FFFF] = (byte)strID[1];
                     string strFile = Path.Combine(Ui.strTemp, "firmware" + strID + ".img");

@@ -303,10 +303,10 @@ namespace XConsole.Tests
         }
 
         // A fresh stand-in for each test that needs one
-        public static int DeviceStart()
+        public static int DeviceStart(int nPort = 0)
         {
             DeviceKill();
-            int nPort = FreePort();
+            if (nPort == 0) nPort = FreePort();
             ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Root(), "stubs", "bin", "Device.exe") + " " +
                 nPort + " " + Path.Combine(Root(), "src", "XStartup_ASP-MG24.xdat"));
             info.UseShellExecute = false;
