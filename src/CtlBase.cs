@@ -68,7 +68,7 @@ namespace XConsole
             }
 
             n1 = str.IndexOf('_') + 1;
-            n2 = (str.LastIndexOf(':') - n1);
+            n2 = (str.IndexOf(':') - n1);
             if (n1 >= 0 && n2 > 0)
             {
                 name = sys.SubString(str, n1, n2);
@@ -92,7 +92,7 @@ namespace XConsole
                 str = (string)strParam[nIdx];
             }
 
-            n = str.LastIndexOf(':');
+            n = str.IndexOf(':');
             if (n >= 0)
             {
                 title = sys.SubString(str, 0, n);
@@ -111,7 +111,7 @@ namespace XConsole
                 str = (string)strParam[nIdx];
             }
 
-            n = str.LastIndexOf(':');
+            n = str.IndexOf(':');
             if (n >= 0)
             {
                 msg = sys.SubString(str, n + 1, -1);
@@ -570,7 +570,7 @@ namespace XConsole
 
         public void SetParamRaw(int nIdx, string str)
         {
-            if (nIdx < strParam.Count)
+            if (nIdx >= 0 && nIdx < strParam.Count)
             {
                 strParam[nIdx] = GetParamTitle(nIdx) + ":" + str;
             }

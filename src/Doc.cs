@@ -1019,7 +1019,7 @@ namespace XConsole
             n = dat[nDev, nIO, nCh].GetParamInt(strTitle, nAux);
             int i;
             // check selections max
-            if((i = ModIdx(strMod)) >= 0 && n < DatMax(nDev, strMod))
+            if((i = ModIdx(strMod)) >= 0 && n < ModDatMax(nDev, strMod))
             {
                 if(mod[i].GetParamInt("Int_Sampling") == 1 && nDevSampling[nDev] == 1)
                 {
@@ -1231,9 +1231,10 @@ namespace XConsole
                 double d3 = mod[idx].GetParamDbl("Dbl_DataMin3");
                 double m3 = mod[idx].GetParamDbl("Dbl_DataMax3");
                 int nMax3 = mod[idx].GetParamInt("Int_DataSteps3");
+                int nDecimal = mod[idx].GetParamInt("Int_Decimal");
                 for(int i=0; i<nMax1; i++)
                 {
-                    if(data <= ((m1 - d1) * i / (nMax1 - 1)) + d1)
+                    if(data <= Math.Round(((m1 - d1) * i / (nMax1 - 1)) + d1, nDecimal, MidpointRounding.AwayFromZero))
                     {
                         DatSet(nCtlID, TargetGetCtl(nCtlID,
                             nTarget), i);
@@ -1242,7 +1243,7 @@ namespace XConsole
                 }
                 for(int i=0; i<nMax2; i++)
                 {
-                    if(data <= ((m2 - d2) * i / (nMax2 - 1)) + d2)
+                    if(data <= Math.Round(((m2 - d2) * i / (nMax2 - 1)) + d2, nDecimal, MidpointRounding.AwayFromZero))
                     {
                         DatSet(nCtlID, TargetGetCtl(nCtlID,
                             nTarget), i + nMax1);
@@ -1251,7 +1252,7 @@ namespace XConsole
                 }
                 for(int i=0; i<nMax3; i++)
                 {
-                    if(data <= ((m3 - d3) * i / (nMax3 - 1)) + d3)
+                    if(data <= Math.Round(((m3 - d3) * i / (nMax3 - 1)) + d3, nDecimal, MidpointRounding.AwayFromZero))
                     {
                         DatSet(nCtlID, TargetGetCtl(nCtlID,
                             nTarget), i + nMax1 + nMax2);

@@ -72,8 +72,8 @@ namespace XConsole
 		private System.ComponentModel.IContainer components;
 		/// <summary>
 		/// Both timers are static, so every ModFader shares them, and each constructor adds its own
-		/// handlers; a tick therefore reaches every fader built so far, and each one acts only on
-		/// its own capture flags.
+		/// handlers, which Dispose removes; a tick therefore reaches every fader not yet disposed,
+		/// and each one acts only on its own capture flags.
 		/// </summary>
 		private static Timer timer = new System.Windows.Forms.Timer();
 		private static Timer timerMouseMove = new System.Windows.Forms.Timer();
@@ -113,6 +113,8 @@ namespace XConsole
 				{
 					components.Dispose();
 				}
+				timer.Tick -= new EventHandler(TimerProc);
+				timerMouseMove.Tick -= new EventHandler(TimerMouseMoveProc);
 			}
 			base.Dispose( disposing );
 		}
@@ -139,7 +141,7 @@ namespace XConsole
 		/// </summary>
 		public void SetDat(int nNum)
 		{
-			if(nDat != nNum && nDat < nDatMax)
+			if(nDat != nNum && nNum >= 0 && nNum <= nDatMax)
 			{
 				nDat = nNum;
 				Invalidate(rectFader);
@@ -270,12 +272,18 @@ namespace XConsole
 
 			
 			sys.DrawBorder3D(e.Graphics, rectText, Border3DStyle.Sunken);
-			e.Graphics.DrawString(strDat, new Font("Arial", 8), new SolidBrush(colorText), rectText, drawFormat);
+			using(Font font = new Font("Arial", 8))
+			using(SolidBrush brush = new SolidBrush(colorText))
+			{
+				e.Graphics.DrawString(strDat, font, brush, rectText, drawFormat);
+			}
+			drawFormat.Dispose();
 
 			// Draws one tick line every 4 pixels from Pos(0) toward Pos(nDatMax). For example, a
 			// 68-pixel span gives 68/4 = 17, so the loop draws 18 lines.
 			nKnob = Math.Abs(Pos(nDatMax) - Pos(0))/4;
 			int nTemp = Pos(0);
+			Pen penTick = new Pen(Color.Blue, 1);
 	
 			for(int nCount = 0; nCount < nKnob+1;nCount++)
 			{
@@ -283,25 +291,27 @@ namespace XConsole
 				{
 					if(nCount <= nKnob)
 					{
-						e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Blue), 1), new Point(rectMax.Left + 1, nTemp), new Point(rectMax.Right - 2, nTemp));
+						e.Graphics.DrawLine(penTick, new Point(rectMax.Left + 1, nTemp), new Point(rectMax.Right - 2, nTemp));
 					}
 					// The same tick is mirrored onto the opposite side of the window by reflecting
 					// the marker column's x range about rectWnd.Right.
-					e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Blue), 1), new Point(rectWnd.Right - rectMax.Right + 1,nTemp), new Point(rectWnd.Right - rectMax.Left - 2, nTemp));
+					e.Graphics.DrawLine(penTick, new Point(rectWnd.Right - rectMax.Right + 1,nTemp), new Point(rectWnd.Right - rectMax.Left - 2, nTemp));
 					nTemp -= 4;
 				}
 				else
 				{
 					if(nCount <= nKnob)
 					{
-						e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Blue), 1), new Point(nTemp, rectMax.Top + 1), new Point(nTemp, rectMax.Bottom - 2));
+						e.Graphics.DrawLine(penTick, new Point(nTemp, rectMax.Top + 1), new Point(nTemp, rectMax.Bottom - 2));
 					}
-					e.Graphics.DrawLine(new Pen(new SolidBrush(Color.Blue), 1), new Point(nTemp, rectWnd.Bottom - rectMax.Bottom + 1), new Point(nTemp, rectWnd.Bottom - rectMax.Top - 2));
+					e.Graphics.DrawLine(penTick, new Point(nTemp, rectWnd.Bottom - rectMax.Bottom + 1), new Point(nTemp, rectWnd.Bottom - rectMax.Top - 2));
 					nTemp += 4;
 
 				}
 
 			}
+
+			penTick.Dispose();
 
 			if(bMaxCapture) style = Border3DStyle.Sunken;
 			else style = Border3DStyle.Raised;
@@ -495,7 +505,7 @@ namespace XConsole
 			// no longer changes after that.
 			if(nTimerCtr < 100) nTimerCtr++;
 			if(nTimerCtr == 1) timer.Interval = 500;
-			else if(nTimerCtr == 3) timer.Interval = 100;
+			else if(nTimerCtr == 2) timer.Interval = 100;
 			else if(nTimerCtr == 20) timer.Interval = 10;
 
 

@@ -20,8 +20,8 @@ namespace XConsole
 		public Color colorOn = Color.Black;
 		private bool bCapture = false;
 		/// <summary>
-		/// Static, so all instances share one timer; every constructed instance adds its TimerProc,
-		/// and only the one with bCapture set sends.
+		/// Static, so all instances share one timer; every instance adds its TimerProc until it is
+		/// disposed, and only the one with bCapture set sends.
 		/// </summary>
 		private static Timer timer = new Timer();
 		private int nTimerCtr;
@@ -57,6 +57,7 @@ namespace XConsole
 				{
 					components.Dispose();
 				}
+				timer.Tick -= new System.EventHandler(this.TimerProc);
 			}
 			base.Dispose(disposing);
 		}
@@ -129,7 +130,8 @@ namespace XConsole
 				pntTriangle[0] = new Point(rectUp.Left + nBtnWidth / 2 - (i + 3) + push, rectUp.Top + rectUp.Height / 2 + (i + 3) + push);
 				pntTriangle[1] = new Point(rectUp.Left + nBtnWidth / 2 + push, rectUp.Top + rectUp.Height / 2 - (i + 3) + push);
 				pntTriangle[2] = new Point(rectUp.Left + nBtnWidth / 2 + (i + 3) + push, rectUp.Top + rectUp.Height / 2 + (i + 3) + push);
-				e.Graphics.FillPolygon(new SolidBrush(colorOff), pntTriangle);
+				using (SolidBrush brush = new SolidBrush(colorOff))
+					e.Graphics.FillPolygon(brush, pntTriangle);
 
 				if (bCapture && nBtnOn < 0 && i == System.Math.Abs(nBtnOn) - 1)
 				{
@@ -147,8 +149,10 @@ namespace XConsole
 				pntTriangle[0] = new Point(rectDown.Left + nBtnWidth / 2 - (i + 3) + push, rectDown.Top + rectDown.Height / 2 - (i + 3) + push);
 				pntTriangle[1] = new Point(rectDown.Left + nBtnWidth / 2 + push, rectDown.Top + rectDown.Height / 2 + (i + 3) + push);
 				pntTriangle[2] = new Point(rectDown.Left + nBtnWidth / 2 + (i + 3) + push, rectDown.Top + rectDown.Height / 2 - (i + 3) + push);
-				e.Graphics.FillPolygon(new SolidBrush(colorOff), pntTriangle);
+				using (SolidBrush brush = new SolidBrush(colorOff))
+					e.Graphics.FillPolygon(brush, pntTriangle);
 			}
+			sfCenter.Dispose();
 			base.OnPaint(e);
 		}
 
@@ -171,7 +175,7 @@ namespace XConsole
 				{
 					// E.g. X=60 with 51-pixel buttons gives 60/51+1 = 2, made negative when the
 					// click is below the middle of rectWnd.
-					nBtnOn = e.X / nBtnWidth + 1;
+					nBtnOn = System.Math.Min(e.X / nBtnWidth + 1, nBtnCount);
 					if (e.Y > rectWnd.Height / 2)
 						nBtnOn *= -1;
 					bCapture = true;

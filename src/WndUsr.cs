@@ -794,6 +794,7 @@ namespace XConsole
 							dVcalc = Math.Pow(400.4 * (273.15 + doc.config.GetParamInt("Int_DelayTemp")), 0.5);
 							nDelay = doc.DatGet(nCtlID, nTarget);
 							nDev = (int)nTarget[0];
+							strValue = strDat;
 							if (nDev >= 0)
 							{
 								if (doc.config.GetParamStr("Str_DelayUnit") == "m")
@@ -1045,7 +1046,7 @@ namespace XConsole
 					else if (strType == "Meter")
 					{
 						Size size;
-						ctl.SetParamInt("Int_Count", Convert.ToInt32(dlg.textBox1.Text));
+						ctl.SetParamInt("Int_Count", sys.StrToInt32(dlg.textBox1.Text));
 						if (dlg.checkBox1.Checked != ctl.GetParamBool("Bool_Vertical"))
 						{
 							ctl.SetParamBool("Bool_Vertical", dlg.checkBox1.Checked);
@@ -1060,7 +1061,7 @@ namespace XConsole
 						ctl.SetParamColor("Color_Bottom", dlg.buttonColor2.BackColor);
 						ctl.SetParamColor("Color_Text", dlg.buttonColor3.BackColor);
 						ctl.SetParamStr("Str_Name", dlg.textBox1.Text);
-						ctl.SetParamInt("Int_Length", Convert.ToInt32(dlg.textBox2.Text));
+						ctl.SetParamInt("Int_Length", sys.StrToInt32(dlg.textBox2.Text));
 					}
 					ModCtlLoad();
 				}
@@ -1437,7 +1438,7 @@ namespace XConsole
 							}
 						}
 					}
-					else if (strTemp[n].Length >= 3)
+					if (strTemp[n].Length >= 3 && sys.SubString(strTemp[n], 0, 7) != "DevName")
 					{
 						if (sys.SubString(strTemp[n], 0, 3) == "Dev")
 						{
@@ -1465,7 +1466,8 @@ namespace XConsole
 				{
 					if (ptMixStart[n, m] != new Point(0, 0) && ptMixEnd[n, m] != new Point(0, 0))
 					{
-						e.Graphics.DrawLine(new Pen(Color.FromArgb(255, 192, 0, 0)), ptMixStart[n, m], ptMixEnd[n, m]);
+						using (Pen pen = new Pen(Color.FromArgb(255, 192, 0, 0)))
+							e.Graphics.DrawLine(pen, ptMixStart[n, m], ptMixEnd[n, m]);
 					}
 				}
 			}

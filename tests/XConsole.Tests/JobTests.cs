@@ -139,6 +139,9 @@ namespace XConsole.Tests
                 WndUsr delay = Ui.Child(frame, wnd, "%WndDelay", 1);
                 Type(delay.modLabel[0], "1.5");
                 Assert.Equal(72, Dat(frame, "Int_DLY0", Out1));
+                // 0.15 as step 7 shows it, though its value is 0.1458
+                Type(delay.modLabel[0], "0.15");
+                Assert.Equal(7, Dat(frame, "Int_DLY0", Out1));
                 Type(wnd.modLabel[Ui.Ctl(wnd, "Label", "Str_Module", "NCH0", 0, 0)], "Kick");
                 Assert.Equal("43,73,67,75,0,0,0,0", frame.doc.dat[0, 0, 0].GetParamRaw("Int_NCH0"));
                 Assert.Equal("Kick    ", Ui.Name(wnd.modLabel[Ui.Ctl(wnd, "Label", "Str_Module", "NCH0", 0, 0)]));

@@ -78,6 +78,11 @@ namespace XConsole.Tests
                     wnd.menuItem[n].PerformClick();
                 }
                 Assert.Equal(new[] { 1, 2, 2, 1, 2 }, new[] { wnd.nBtnCount, wnd.nFaderCount, wnd.nShuttleCount, wnd.nMeterCount, wnd.nLabelCount });
+
+                // a name that holds a colon, and a length left empty
+                Ui.Answer<DlgSetupControl>(dlg => { dlg.textBox1.Text = "Time: 10"; dlg.textBox2.Text = ""; });
+                CtlMenu(wnd.modLabel[1], 0);
+                Assert.Equal("Time: 10", frame.doc.ctl[wnd.modLabel[1].nCtlID].GetParamStr("Str_Name"));
             });
         }
 
