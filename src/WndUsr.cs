@@ -1074,6 +1074,7 @@ namespace XConsole
 			{
 				ModCtlDelete(nCtlID);
 			}
+			dlg.Dispose();
 		}
 		public void BtnSignal(int nID)
 		{
