@@ -58,7 +58,8 @@ namespace XConsole.Tests
         {
             Ui.Run(false, frame =>
             {
-                // two devices, switched on after the program: the ports connect on a later try
+                // two devices, switched on after the program: the refused try is reported, a later one connects
+                Ui.Pump(() => frame.doc.strStatus[0] == "TCP Connect CallBack Error");
                 Ui.DeviceStart(frame.port[0].nIPPort);
                 Ui.Pump(() => frame.port[0].bConnect && frame.port[1].bConnect, 30000);
                 DevOpen(frame);
