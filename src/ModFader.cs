@@ -16,7 +16,7 @@ using System.Windows.Forms;
 namespace XConsole
 {
 	/// <summary>
-	/// Modã§—p‚÷‚Ìƒtƒ@[K‚Ì’è‹`
+	/// Fader control of a user window
 	/// </summary>
 	public class ModFader : ModBase
 	{
@@ -79,7 +79,7 @@ namespace XConsole
 		private static Timer timerMouseMove = new System.Windows.Forms.Timer();
 
 		/// <summary>
-		/// ƒRƒ“ƒXƒgƒ‰ƒNƒ^
+		/// Constructor
 		/// </summary>
 		public ModFader(Doc _doc, WndUsr _parent, int _nID)
 		{
@@ -103,7 +103,7 @@ namespace XConsole
 
 
 		/// <summary>
-		/// ‰º’[Žg—p’†‚ÌƒŠƒ\[ƒXŠJ•úB
+		/// Releases the resources in use.
 		/// </summary>
 		protected override void Dispose( bool disposing )
 		{
@@ -119,7 +119,7 @@ namespace XConsole
 			base.Dispose( disposing );
 		}
 
-		#region ƒRƒ“ƒ|[ƒlƒ“ƒg ƒfƒUƒCƒi
+		#region Component Designer generated code
 		private void InitializeComponent()
 		{
 			this.SuspendLayout();
@@ -162,7 +162,7 @@ namespace XConsole
 
 		
 		/// <summary>
-		/// "\Ž¦‚·‚é’l‚©‚çÀÛ‚ÌÀ•W‚ð‹‚ß‚é
+		/// Finds the actual coordinate from a shown value
 		/// </summary>
 		int Pos(double _nDat)
 		{
@@ -182,7 +182,7 @@ namespace XConsole
 		}
 
 		/// <summary>
-		/// •`‰æˆ—
+		/// Drawing
 		/// </summary>
 		protected override void OnPaint(PaintEventArgs e)
 		{
@@ -239,7 +239,7 @@ namespace XConsole
 
 			sys.FillGradientRectangle(e.Graphics, DisplayRectangle, Parent.BackColor, colorBack, Border3DStyle.Etched);
 
-			// å@ƒXƒŠƒbƒg‚Ì•`‰æ
+			// Draws the slot
 			sys.FillGradientRectangle(e.Graphics, rectFader, Parent.BackColor, colorSlot, Border3DStyle.Etched);
 
 			if(bVertical)
@@ -258,7 +258,7 @@ namespace XConsole
 			}
 			else
 			{
-				ControlPaint.DrawBorder3D(e.Graphics, new Rectangle(new Point(rectKnob.Left + nKnobLength/2 -2, rectKnob.Top + +3), new Size(4, rectKnob.Height - 6)), Border3DStyle.Sunken);
+				ControlPaint.DrawBorder3D(e.Graphics, new Rectangle(new Point(rectKnob.Left + nKnobLength/2 -2, rectKnob.Top + 3), new Size(4, rectKnob.Height - 6)), Border3DStyle.Sunken);
 			}
 		
 			Border3DStyle style;
@@ -339,7 +339,7 @@ namespace XConsole
 
 
 		/// <summary>
-		/// Mouse‚³‚ñ‚ª‰Ÿ‚³‚ê‚½‚±‚Æ
+		/// Mouse pressed
 		/// </summary>
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
@@ -443,7 +443,7 @@ namespace XConsole
 		}
 
 		/// <summary>
-		/// Mouse‚³‚ñ‚ªˆÚ“®‚³‚ê‚½‚±‚Æ
+		/// Mouse moved
 		/// </summary>
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
@@ -480,7 +480,7 @@ namespace XConsole
 		}
 
 		/// <summary>
-		/// Mouse‚³‚ñ‚ªª“®‚³‚ê‚½‚±‚Æ
+		/// Mouse released
 		/// </summary>
 		protected override void OnMouseUp(MouseEventArgs e)
 		{

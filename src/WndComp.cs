@@ -161,11 +161,11 @@ namespace XConsole
 				strText = sys.NumToStr(nPlotdBMin + (nPlotdBMax - nPlotdBMin) * i / nDiv);
 				if (strText == "0")
 					strText += "dB";
-				// Offsetting by nPlotdBMax (20) centres the 40-pixel label box on the grid line.
+				// Offsetting by 20 centres the 40-pixel label box on the grid line.
 				e.Graphics.DrawString(strText,
 					new Font("Arial", 8, FontStyle.Bold),
 					new SolidBrush(Color.LightGray),
-					new Rectangle(x - nPlotdBMax, rectPlot.Bottom, 40, 16),
+					new Rectangle(x - 20, rectPlot.Bottom, 40, 16),
 					sf);
 			}
 
@@ -184,21 +184,21 @@ namespace XConsole
 				e.Graphics.DrawString(strText,
 					new Font("Arial", 8, FontStyle.Bold),
 					new SolidBrush(Color.LightGray),
-					new Rectangle(4, y - 10, 26, nPlotdBMax),
+					new Rectangle(4, y - 10, 26, 20),
 					sfFar);
 			}
 
 			//--------------------
 			// draw plot
 			//--------------------
-			ArrayList pDev = doc.SetTarget(nDev, nIO, nCh, 0);
+			ArrayList nTarget = doc.SetTarget(nDev, nIO, nCh, 0);
 			// Maps the "Int_CMT0" value onto both axes, e.g. -10 with width 352 gives x =
 			// left+30*352/60 = left+176, and y lands halfway up, on the diagonal.
-			x = rectPlot.Left + (int)((doc.DatGetUsr("Int_CMT0",pDev) - (nPlotdBMin)) * rectPlot.Width / (double)(nPlotdBMax - nPlotdBMin));
-			y = rectPlot.Top + rectPlot.Height - (int)((doc.DatGetUsr("Int_CMT0", pDev) - (nPlotdBMin)) * rectPlot.Height / (double)(nPlotdBMax - nPlotdBMin));
+			x = rectPlot.Left + (int)((doc.DatGetUsr("Int_CMT0",nTarget) - (nPlotdBMin)) * rectPlot.Width / (double)(nPlotdBMax - nPlotdBMin));
+			y = rectPlot.Top + rectPlot.Height - (int)((doc.DatGetUsr("Int_CMT0", nTarget) - (nPlotdBMin)) * rectPlot.Height / (double)(nPlotdBMax - nPlotdBMin));
 			// Above the knee, the remaining input span (20 - knee dB) rises by that span divided
 			// by "Int_CMX0", e.g. knee -10 and 2 gives a 15 dB rise over 30 dB of input.
-			int y2 = y - (int)(((nPlotdBMax - nPlotdBMin) - (doc.DatGetUsr("Int_CMT0", pDev) - (nPlotdBMin))) / doc.DatGetUsr("Int_CMX0", pDev) * rectPlot.Height / (double)(nPlotdBMax - nPlotdBMin));
+			int y2 = y - (int)(((nPlotdBMax - nPlotdBMin) - (doc.DatGetUsr("Int_CMT0", nTarget) - (nPlotdBMin))) / doc.DatGetUsr("Int_CMX0", nTarget) * rectPlot.Height / (double)(nPlotdBMax - nPlotdBMin));
 			// Below the knee the output equals the input, a 1:1 line from the -40/-40 corner.
 			e.Graphics.DrawLine(new Pen(Color.Red), new Point(rectPlot.Left, rectPlot.Bottom), new Point(x, y));
 			// With the knee at or past +20 dB there is nothing to the right, so only the 1:1 line
