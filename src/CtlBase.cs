@@ -128,7 +128,7 @@ namespace XConsole
         {
             string str;
             Rectangle rect;
-            string[] strSplit = new string[10];
+            string[] strSplit;
 
             if (GetParamType(nIdx) == "Rect")
             {
@@ -154,7 +154,7 @@ namespace XConsole
         {
             string str;
             Color color;
-            string[] strSplit = new string[10];
+            string[] strSplit;
 
             if (GetParamType(nIdx) == "Color")
             {
@@ -199,7 +199,7 @@ namespace XConsole
             array = GetParamStrArray(GetParamIdx(strTitle));
             if (nPos < array.Count)
             {
-                return (string)array[(int)nPos];
+                return (string)array[nPos];
             }
             if(array.Count>0){
                 return (string)array[0];
@@ -218,7 +218,7 @@ namespace XConsole
             array = GetParamIntArray(GetParamIdx(strTitle));
             if (nPos < array.Count)
             {
-                return (int)array[(int)nPos];
+                return (int)array[nPos];
             }
             if (array.Count > 0)
             {
@@ -237,7 +237,7 @@ namespace XConsole
             string str;
             int r, i;
             ArrayList array;
-            string[] strSplit = new string[10];
+            string[] strSplit;
 
             array = new ArrayList();
             if (GetParamType(nIdx) == "Int")
@@ -287,7 +287,7 @@ namespace XConsole
             array = GetParamDblArray(GetParamIdx(strTitle));
             if (nPos < array.Count)
             {
-                return (double)array[(int)nPos];
+                return (double)array[nPos];
             }
             if (array.Count > 0)
             {
@@ -307,7 +307,7 @@ namespace XConsole
             double r;
             int i;
             ArrayList array;
-            string[] strSplit = new string[10];
+            string[] strSplit;
 
             array = new ArrayList();
             if (GetParamType(nIdx) == "Dbl")
@@ -336,7 +336,7 @@ namespace XConsole
             string str;
             int i;
             ArrayList array;
-            string[] strSplit = new string[10];
+            string[] strSplit;
 
             array = new ArrayList();
             if (GetParamType(nIdx) == "Str")
@@ -396,8 +396,7 @@ namespace XConsole
             int i;
 
             str = strRect;
-            string[] strSplit = new string[10];
-            strSplit = str.Split(new Char[] { ',' });
+            string[] strSplit = str.Split(new Char[] { ',' });
             if (strSplit.Length >= 4)
             {
                 for (i = 0; i < 4; i++)
@@ -445,11 +444,11 @@ namespace XConsole
                 u = "";
                 u += GetParamTitle(nIdx);
                 u += ":";
-                u += sys.NumToStr((int)color.R);
+                u += sys.NumToStr(color.R);
                 u += ",";
-                u += sys.NumToStr((int)color.G);
+                u += sys.NumToStr(color.G);
                 u += ",";
-                u += sys.NumToStr((int)color.B);
+                u += sys.NumToStr(color.B);
                 strParam[nIdx] = u;
             }
         }

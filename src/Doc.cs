@@ -1048,19 +1048,19 @@ namespace XConsole
                 if(n <= nMax1)
                 {
                     if(nMax1 > 0)
-                        ret = (((double)dataMax1-d1) * n / nMax1) + d1;
+                        ret = ((dataMax1-d1) * n / nMax1) + d1;
                     else ret = d1;
                 }
                 else if(n <= (nMax1+nMax2+1))
                 {
                     if(nMax2 > 0) 
-                        ret = (((double)dataMax2-d2) * (n-nMax1-1) / nMax2) + d2;
+                        ret = ((dataMax2-d2) * (n-nMax1-1) / nMax2) + d2;
                     else ret = d2;
                 }
                 else
                 {
                     if(nMax3 > 0)
-                        ret = (((double)dataMax3-d3) * (n-nMax1-nMax2-2) / nMax3) + d3;
+                        ret = ((dataMax3-d3) * (n-nMax1-nMax2-2) / nMax3) + d3;
                     else ret = d3;
                 }
             }
@@ -1175,10 +1175,6 @@ namespace XConsole
         public int DatSet(string strTitle, ArrayList nTarget, 
             int nDat, bool bCommOut, bool bLinkEnable)
         {
-            ArrayList nWriteTarget = new ArrayList();
-
-            nWriteTarget = sys.CopyArray(nTarget);
-
             int nDev = sys.GetArrayInt(nTarget, 0);
             int nIO = sys.GetArrayInt(nTarget, 1);
             int nCh = sys.GetArrayInt(nTarget, 2);

@@ -84,10 +84,6 @@ namespace XConsole
 
 		protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
 		{
-			StringFormat sfCenter = new StringFormat();
-			sfCenter.Alignment = StringAlignment.Center;
-			sfCenter.LineAlignment = StringAlignment.Center;
-
 			Rectangle rectSource = new Rectangle(new Point(1, 1), new Size(Size.Width - 2, Size.Height - 1));
 
 			// nBtnCount must be at least 1; e.g. width 104 gives 102/2 = 51 per button for two
@@ -152,7 +148,6 @@ namespace XConsole
 				using (SolidBrush brush = new SolidBrush(colorOff))
 					e.Graphics.FillPolygon(brush, pntTriangle);
 			}
-			sfCenter.Dispose();
 			base.OnPaint(e);
 		}
 

@@ -625,7 +625,6 @@ namespace XConsole
                 Title = "";
             };
 
-            sys.StrEncode(Title, 12);
             parent.SendClear();
             for (int i = 0; i < 12; i++)
             {

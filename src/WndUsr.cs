@@ -224,7 +224,7 @@ namespace XConsole
 			int nTargetDev;
 			int nTargetIO;
 			int nTargetCh;
-			ArrayList nTargetCtl = new ArrayList();
+			ArrayList nTargetCtl;
 
 			for (n = 0; n < nMeterCount; n++)
 			{
@@ -466,8 +466,7 @@ namespace XConsole
 		{
 			String strName = "", strValue, strDat;
 			int n, m, nCtlID, nUsrID, nDat, nMax;
-			ArrayList nTargetCtl = new ArrayList();
-			nTargetCtl = sys.CopyArray(nTarget);
+			ArrayList nTargetCtl = sys.CopyArray(nTarget);
 
 			for (n = 0; n < nLabelCount; n++)
 			{
@@ -689,8 +688,7 @@ namespace XConsole
 												Rectangle rect2 = doc.ctl[nChildID].GetParamRect("Rect_Window");
 												if (rect1.X > rect2.X)
 												{
-													Rectangle rectTemp = new Rectangle();
-													rectTemp = rect1;
+													Rectangle rectTemp = rect1;
 													rect1 = rect2;
 													rect2 = rectTemp;
 												}
@@ -824,7 +822,6 @@ namespace XConsole
 							for (m = 0; m < doc.DatGetCount(nCtlID, nTarget); m++)
 							{
 								nTargetCtl[3] = m;
-								doc.DatGet(nCtlID, nTargetCtl);
 								strValue += (char)(doc.DatGet(nCtlID, nTargetCtl) + 1);
 							}
 							strValue = sys.StrDecode(strValue);
@@ -1091,8 +1088,7 @@ namespace XConsole
 			int nTargetDev = (int)nTargetCtl[0];
 			int nTargetIO = (int)nTargetCtl[1];
 			int nTargetCh = (int)nTargetCtl[2];
-			ArrayList nTargetTemp = new ArrayList();
-			nTargetTemp = sys.CopyArray(nTargetCtl);
+			ArrayList nTargetTemp = sys.CopyArray(nTargetCtl);
 			if (!modBtn[nID].bOn)
 			{
 				modBtn[nID].SetOn(true);
@@ -1396,10 +1392,7 @@ namespace XConsole
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			int n, m, nTarget1;
-			StringFormat format = new StringFormat();
-			format.Alignment = StringAlignment.Center;
-			format.LineAlignment = StringAlignment.Center;
-			string[] strTemp = new string[10];
+			string[] strTemp;
 			string strName = doc.wnd[nWndID].GetParamStr("Str_Name");
 			sys.FillGradientRectangle(e.Graphics, this.DisplayRectangle, colorTop, colorBottom);
 			strTemp = strName.Split('%');
