@@ -1455,16 +1455,16 @@ namespace XConsole
         //
         public int ModDatMin(int nDev, string strMod)
         {
-            int nMax = 0;
+            int nMin = 0;
             int i = ModIdx(strMod);
             if(i >= 0)
             {
                 if(mod[i].GetParamInt("Int_Sampling") > 0 && nDevSampling[nDev] == 1)
-                    nMax = mod[i].GetParamInt("Dbl_DataMin1_96");
+                    nMin = mod[i].GetParamInt("Dbl_DataMin1_96");
                 else
-                    nMax = mod[i].GetParamInt("Dbl_DataMin1");
+                    nMin = mod[i].GetParamInt("Dbl_DataMin1");
             }
-            return nMax;
+            return nMin;
         }
         // Default Value From Mod Function
         //

@@ -189,8 +189,8 @@ namespace XConsole
             bSocketTrying = false;
             try
             {
-                Socket client_socket = (Socket)ar.AsyncState;
-                client_socket.EndConnect(ar);
+                Socket socket = (Socket)ar.AsyncState;
+                socket.EndConnect(ar);
             }
             catch
             {
@@ -613,25 +613,25 @@ namespace XConsole
         {
             parent.SendAll(nDev, false);
 
-            String Title = strDownloadFileList[nProg];
-            int n0 = Title.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar }) + 1;
-            int n1 = Title.LastIndexOf('.');
+            String strTitle = strDownloadFileList[nProg];
+            int n0 = strTitle.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar }) + 1;
+            int n1 = strTitle.LastIndexOf('.');
             if (n0 < n1 && n0 > 0 && n1 > 0)
             {
-                Title = Title.Substring(n0, n1 - n0);
+                strTitle = strTitle.Substring(n0, n1 - n0);
             }
             else 
             {
-                Title = "";
+                strTitle = "";
             };
 
             parent.SendClear();
             for (int i = 0; i < 12; i++)
             {
                 char c;
-                if (i < Title.Length)
+                if (i < strTitle.Length)
                 {
-                    c = Title[i];
+                    c = strTitle[i];
                 }
                 else
                 {
@@ -738,7 +738,7 @@ namespace XConsole
             int nSecTick = 1000 / timer0.Interval;
             byte[] nBuf = new byte[nFileBlockSize];
             String str;
-            bool flag = false;
+            bool bSent = false;
 
             if (!bPortSerial)
             {
@@ -906,16 +906,16 @@ namespace XConsole
                         {
                             PortTx(i + 1);
                             bCommActive = false;
-                            flag = true;
+                            bSent = true;
                             break;
                         };
                     };
 
-                    if (i != 0 && !flag)
+                    if (i != 0 && !bSent)
                     {
                         TxClr();
                     };
-                    if (flag && nTimerCtr < nSecTick * 10)
+                    if (bSent && nTimerCtr < nSecTick * 10)
                     {
                         nMeterCtr = 0;
                     }
@@ -945,7 +945,7 @@ namespace XConsole
                     nDat = 0;
                     // the device that the packet names; the port's own nDev stays as it is
                     int nDev = 0;
-                    int nDataFolded = 0;
+                    int nPacketLen = 0;
                     for (i = 0; i < RxCount(); i++)
                     {
                         if (RxPeek(i) == 2)
@@ -955,22 +955,22 @@ namespace XConsole
                                 bCommError = false;
                                 WndStatus("Link OK");
                             };
-                            nDataFolded = i + 1;
+                            nPacketLen = i + 1;
                             if (RxPeek(0) == 1)
                             {
                                 i = 0;
                                 nCS = 0;
-                                while (i < nDataFolded - 2)
+                                while (i < nPacketLen - 2)
                                 {
                                     nCS += RxPeek(i);
                                     i++;
                                 };
-                                if (sys.ConvNumToAsc(nCS, 0) == RxPeek(nDataFolded - 2))
+                                if (sys.ConvNumToAsc(nCS, 0) == RxPeek(nPacketLen - 2))
                                 {
                                     nBuf[0] = RxPeek(2);
                                     nDev = sys.ConvAscToNum(nBuf, 0, 1);
                                     n = 3;
-                                    while (n < nDataFolded)
+                                    while (n < nPacketLen)
                                     {
                                         nTmp = RxPeek(n);
                                         n++;
@@ -1426,12 +1426,12 @@ namespace XConsole
                                     };
                                 };
                             };
-                            RxEat(nDataFolded);
+                            RxEat(nPacketLen);
                             bCommActive = true;
                             break;
                         };
                     };
-                    if (nDataFolded == 0)
+                    if (nPacketLen == 0)
                     {
                         break;
                     };

@@ -1076,10 +1076,10 @@ namespace XConsole
 		public void BtnSignal(int nID)
 		{
 			int n, m;
-			int n1 = modBtn[nID].nCtlID;
-			string strName = doc.ctl[n1].GetParamStr("Str_Name");
+			int nCtlID = modBtn[nID].nCtlID;
+			string strName = doc.ctl[nCtlID].GetParamStr("Str_Name");
 			string strChildID = doc.ctl[modBtn[nID].nCtlID].GetParamStr("Str_ChildID");
-			string strProcess = doc.ctl[n1].GetParamStr("Str_Process");
+			string strProcess = doc.ctl[nCtlID].GetParamStr("Str_Process");
 			ArrayList nTargetCtl = doc.SetTarget(doc.ctl[modBtn[nID].nCtlID].GetParamInt("Int_TargetDev"),
 				doc.ctl[modBtn[nID].nCtlID].GetParamInt("Int_TargetIO"),
 				doc.ctl[modBtn[nID].nCtlID].GetParamInt("Int_TargetCh"),
@@ -1127,11 +1127,11 @@ namespace XConsole
 				{
 					if (strProcess == "%P_TARGETEQAUX")
 					{
-						doc.nEQCtlNum = doc.ctl[n1].GetParamInt("Int_TargetAux");
+						doc.nEQCtlNum = doc.ctl[nCtlID].GetParamInt("Int_TargetAux");
 					}
 					else if (strProcess == "%P_TARGETXAUX")
 					{
-						doc.nXCtlNum = doc.ctl[n1].GetParamInt("Int_TargetAux");
+						doc.nXCtlNum = doc.ctl[nCtlID].GetParamInt("Int_TargetAux");
 					}
 					else if (strProcess == "%P_RESET")
 					{
@@ -1318,11 +1318,11 @@ namespace XConsole
 				string strModuleName = doc.ctl[modBtn[nID].nCtlID].GetParamStr("Str_Module");
 				if (modBtn[nID].bOn)
 				{
-					doc.DatSet(n1, nTargetCtl, doc.DatMax(nTargetDev, datInfo.GetTitleFromMod(strModuleName)) - 1);
+					doc.DatSet(nCtlID, nTargetCtl, doc.DatMax(nTargetDev, datInfo.GetTitleFromMod(strModuleName)) - 1);
 				}
 				else
 				{
-					doc.DatSet(n1, nTargetCtl, 0);
+					doc.DatSet(nCtlID, nTargetCtl, 0);
 				}
 			}
 			parent.WndDatUpdateAll();
@@ -1330,25 +1330,25 @@ namespace XConsole
 		}
 		public void FaderSignal(int nID, int nDat)
 		{
-			int n = modFader[nID].nCtlID;
-			doc.DatSet(n, nTarget, nDat);
-			modFader[nID].SetStr(doc.DatGetStr(n, nTarget, true));
+			int nCtlID = modFader[nID].nCtlID;
+			doc.DatSet(nCtlID, nTarget, nDat);
+			modFader[nID].SetStr(doc.DatGetStr(nCtlID, nTarget, true));
 		}
 		public void ShuttleSignal(int nID, int nBtnOn)
 		{
-			int n = 1;
-			int m = modShuttle[nID].nCtlID;
+			int nStep = 1;
+			int nCtlID = modShuttle[nID].nCtlID;
 			int nDat;
-			nDat = doc.DatGet(m, nTarget);
-			if (Math.Abs(nBtnOn) - 1 < doc.ctl[m].GetParamCount("Int_Scale"))
+			nDat = doc.DatGet(nCtlID, nTarget);
+			if (Math.Abs(nBtnOn) - 1 < doc.ctl[nCtlID].GetParamCount("Int_Scale"))
 			{
-				n = doc.ctl[m].GetParamInt("Int_Scale", Math.Abs(nBtnOn) - 1);
+				nStep = doc.ctl[nCtlID].GetParamInt("Int_Scale", Math.Abs(nBtnOn) - 1);
 			}
 			if (nBtnOn < 0)
 			{
-				n *= -1;
+				nStep *= -1;
 			}
-			doc.DatSet(m, nTarget, nDat + n);
+			doc.DatSet(nCtlID, nTarget, nDat + nStep);
 			parent.WndDatUpdateAll();
 		}
 		public void MouseDownSignal(Point ptMouse)
@@ -1363,14 +1363,14 @@ namespace XConsole
 			if (ptGroupMove != ptMouse && doc.bSetup)
 			{
 				int n;
-				int m;
+				int nCtlID;
 				for (n = 0; n < doc.wnd[nWndID].nChildCtlID.Count; n++)
 				{
-					m = (int)doc.wnd[nWndID].nChildCtlID[n];
-					if (doc.ctl[m].strType == "Button" && modBtn[(int)doc.wnd[nWndID].nChildUsrID[n]].bSelect)
+					nCtlID = (int)doc.wnd[nWndID].nChildCtlID[n];
+					if (doc.ctl[nCtlID].strType == "Button" && modBtn[(int)doc.wnd[nWndID].nChildUsrID[n]].bSelect)
 					{
 						modBtn[(int)doc.wnd[nWndID].nChildUsrID[n]].Location += new Size(ptMouse.X, ptMouse.Y) - new Size(ptGroupMove.X, ptGroupMove.Y);
-						doc.ctl[m].SetParamRect("Rect_Window", new Rectangle(modBtn[(int)doc.wnd[nWndID].nChildUsrID[n]].Location, modBtn[(int)doc.wnd[nWndID].nChildUsrID[n]].Size));
+						doc.ctl[nCtlID].SetParamRect("Rect_Window", new Rectangle(modBtn[(int)doc.wnd[nWndID].nChildUsrID[n]].Location, modBtn[(int)doc.wnd[nWndID].nChildUsrID[n]].Size));
 					}
 				}
 			}
@@ -1391,7 +1391,7 @@ namespace XConsole
 
 		protected override void OnPaint(PaintEventArgs e)
 		{
-			int n, m, nTarget1;
+			int n, m, nDev;
 			string[] strTemp;
 			string strName = doc.wnd[nWndID].GetParamStr("Str_Name");
 			sys.FillGradientRectangle(e.Graphics, this.DisplayRectangle, colorTop, colorBottom);
@@ -1423,8 +1423,8 @@ namespace XConsole
 					}
 					if (strTemp[n].Length >= 7)
 					{
-						nTarget1 = sys.GetArrayInt(nTarget, 0);
-						if (nTarget1 >= 0)
+						nDev = sys.GetArrayInt(nTarget, 0);
+						if (nDev >= 0)
 						{
 							if (sys.SubString(strTemp[n], 0, 7) == "DevName")
 							{
@@ -1465,26 +1465,26 @@ namespace XConsole
 					}
 				}
 			}
-			nTarget1 = (int)nTarget[0];
-			if (nTarget1 >= 0)
+			nDev = (int)nTarget[0];
+			if (nDev >= 0)
 			{
 				if (doc.wnd[nWndID].GetParamStr("Str_ID") == "%WndDev")
 				{
-					if (doc.bProg[nTarget1])
+					if (doc.bProg[nDev])
 					{
-						strName += "  -  Program " + sys.NumToStr(doc.nProgNum[nTarget1] + 1) + "  " + doc.ProgName(nTarget1);
+						strName += "  -  Program " + sys.NumToStr(doc.nProgNum[nDev] + 1) + "  " + doc.ProgName(nDev);
 					}
 					else
 					{
-						strName += "  -  File: " + doc.strFileName[nTarget1];
+						strName += "  -  File: " + doc.strFileName[nDev];
 					}
 					strName += " [Firmware Version " + doc.strDevVer + "]";
 				}
 			}
-			nTarget1 = doc.wnd[nWndID].GetParamInt("Int_Security");
-			if (nTarget1 > 0)
+			int nSecurity = doc.wnd[nWndID].GetParamInt("Int_Security");
+			if (nSecurity > 0)
 			{
-				strName += " [L" + sys.NumToStr(nTarget1 + 1) + "]";
+				strName += " [L" + sys.NumToStr(nSecurity + 1) + "]";
 			}
 			if (doc.bSetup)
 			{
