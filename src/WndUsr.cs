@@ -1078,12 +1078,12 @@ namespace XConsole
 			int n, m;
 			int nCtlID = modBtn[nID].nCtlID;
 			string strName = doc.ctl[nCtlID].GetParamStr("Str_Name");
-			string strChildID = doc.ctl[modBtn[nID].nCtlID].GetParamStr("Str_ChildID");
+			string strChildID = doc.ctl[nCtlID].GetParamStr("Str_ChildID");
 			string strProcess = doc.ctl[nCtlID].GetParamStr("Str_Process");
-			ArrayList nTargetCtl = doc.SetTarget(doc.ctl[modBtn[nID].nCtlID].GetParamInt("Int_TargetDev"),
-				doc.ctl[modBtn[nID].nCtlID].GetParamInt("Int_TargetIO"),
-				doc.ctl[modBtn[nID].nCtlID].GetParamInt("Int_TargetCh"),
-				doc.ctl[modBtn[nID].nCtlID].GetParamInt("Int_TargetAux"));
+			ArrayList nTargetCtl = doc.SetTarget(doc.ctl[nCtlID].GetParamInt("Int_TargetDev"),
+				doc.ctl[nCtlID].GetParamInt("Int_TargetIO"),
+				doc.ctl[nCtlID].GetParamInt("Int_TargetCh"),
+				doc.ctl[nCtlID].GetParamInt("Int_TargetAux"));
 			nTargetCtl = TargetPass(nTargetCtl);
 			int nTargetDev = (int)nTargetCtl[0];
 			int nTargetIO = (int)nTargetCtl[1];
@@ -1315,7 +1315,7 @@ namespace XConsole
 			}
 			else
 			{
-				string strModuleName = doc.ctl[modBtn[nID].nCtlID].GetParamStr("Str_Module");
+				string strModuleName = doc.ctl[nCtlID].GetParamStr("Str_Module");
 				if (modBtn[nID].bOn)
 				{
 					doc.DatSet(nCtlID, nTargetCtl, doc.DatMax(nTargetDev, datInfo.GetTitleFromMod(strModuleName)) - 1);
