@@ -99,6 +99,7 @@ namespace XConsole
 			Border3DStyle style;
 
 			sys.FillGradientRectangle(e.Graphics, DisplayRectangle, Parent.BackColor, colorOff, Border3DStyle.Etched);
+			SolidBrush brush = new SolidBrush(colorOff);
 
 			for (i = 0; i < nBtnCount; i++)
 			{
@@ -126,8 +127,7 @@ namespace XConsole
 				pntTriangle[0] = new Point(rectUp.Left + nBtnWidth / 2 - (i + 3) + push, rectUp.Top + rectUp.Height / 2 + (i + 3) + push);
 				pntTriangle[1] = new Point(rectUp.Left + nBtnWidth / 2 + push, rectUp.Top + rectUp.Height / 2 - (i + 3) + push);
 				pntTriangle[2] = new Point(rectUp.Left + nBtnWidth / 2 + (i + 3) + push, rectUp.Top + rectUp.Height / 2 + (i + 3) + push);
-				using (SolidBrush brush = new SolidBrush(colorOff))
-					e.Graphics.FillPolygon(brush, pntTriangle);
+				e.Graphics.FillPolygon(brush, pntTriangle);
 
 				if (bCapture && nBtnOn < 0 && i == System.Math.Abs(nBtnOn) - 1)
 				{
@@ -145,9 +145,9 @@ namespace XConsole
 				pntTriangle[0] = new Point(rectDown.Left + nBtnWidth / 2 - (i + 3) + push, rectDown.Top + rectDown.Height / 2 - (i + 3) + push);
 				pntTriangle[1] = new Point(rectDown.Left + nBtnWidth / 2 + push, rectDown.Top + rectDown.Height / 2 + (i + 3) + push);
 				pntTriangle[2] = new Point(rectDown.Left + nBtnWidth / 2 + (i + 3) + push, rectDown.Top + rectDown.Height / 2 - (i + 3) + push);
-				using (SolidBrush brush = new SolidBrush(colorOff))
-					e.Graphics.FillPolygon(brush, pntTriangle);
+				e.Graphics.FillPolygon(brush, pntTriangle);
 			}
+			brush.Dispose();
 			base.OnPaint(e);
 		}
 
