@@ -502,7 +502,9 @@ namespace XConsole
 		{
 			// Timing after a press: the first step comes at 10 ms, then a 500 ms pause, then 100
 			// ms steps until tick 20, then 10 ms steps. The counter stops at 100, so the interval
-			// no longer changes after that.
+			// no longer changes after that. Only the fader whose arrow is held counts and sets
+			// the shared interval.
+			if(!bUpCapture && !bDownCapture) return;
 			if(nTimerCtr < 100) nTimerCtr++;
 			if(nTimerCtr == 1) timer.Interval = 500;
 			else if(nTimerCtr == 2) timer.Interval = 100;

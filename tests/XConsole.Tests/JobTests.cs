@@ -84,6 +84,16 @@ namespace XConsole.Tests
                 Ui.Call(fader, "OnMouseDown", e);
                 Ui.Pump(() => Dat(frame, "Int_GAN0", In1) > 60);
                 Ui.Call(fader, "OnMouseUp", e);
+                // a short press on another fader's arrow steps it once
+                ModFader fader2 = wnd.modFader[Ui.Ctl(wnd, "Fader", "Str_Module", "GAN0", 0, 1)];
+                fader2.Refresh();
+                rect = (Rectangle)Ui.Field(fader2, "rectDownArrow");
+                MouseEventArgs e2 = new MouseEventArgs(MouseButtons.Left, 1, rect.X + rect.Width / 2, rect.Y + rect.Height / 2, 0);
+                fader2.Capture = true;
+                Ui.Call(fader2, "OnMouseDown", e2);
+                Ui.Wait(300);
+                Ui.Call(fader2, "OnMouseUp", e2);
+                Assert.Equal(59, Dat(frame, "Int_GAN0", new ArrayList { 0, 0, 1, 0 }));
                 int nDat = Dat(frame, "Int_GAN0", In1);
                 fader.Refresh();
                 rect = (Rectangle)Ui.Field(fader, "rectFader");
