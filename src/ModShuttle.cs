@@ -204,14 +204,16 @@ namespace XConsole
 
 		private void TimerProc(object sender, System.EventArgs e)
 		{
+			// Only the shuttle being held counts and sets the shared interval.
+			if (!bCapture)
+				return;
 			// Capped at 100 so the counter cannot overflow while held.
 			if (nTimerCtr < 100)
 				nTimerCtr++;
 			// Timing: one signal at press, then at 500 ms and 1000 ms, then every 100 ms.
 			if (nTimerCtr == 2)
 				timer.Interval = 100;
-			if (bCapture)
-				parent.ShuttleSignal(nID, nBtnOn);
+			parent.ShuttleSignal(nID, nBtnOn);
 		}
 
 		private void OnTextChanged(object sender, System.EventArgs e)
